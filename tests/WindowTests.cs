@@ -9,7 +9,6 @@ using Xunit;
 namespace VehiclePe.Setup.Tests {
     public class WindowTests {
         private static void ShowUntil(SetupWindow window, Func<bool> done) {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             if (!window.Visible && !window.IsDisposed) window.Show();
             var limit = DateTime.UtcNow.AddSeconds(60);
             while (!done()) {
