@@ -46,7 +46,7 @@ namespace VehiclePe.Setup {
             return Release.Files.Count > 0 && Release.Files.All(x => Hash(Path.Combine(current, x.Key)) == x.Value);
         }
 
-        private static string Hash(string path) {
+        internal static string Hash(string path) {
             if (!File.Exists(path)) return null;
             using (var sha = SHA256.Create())
             using (var stream = File.OpenRead(path))

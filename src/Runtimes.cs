@@ -11,7 +11,14 @@ namespace VehiclePe.Setup {
             if (Installed(target)) return;
             string installer = Path.Combine(root, "vc_redist.x64.exe");
             progress("Downloading the Visual C++ runtime...", 0);
-            using (var web = new WebClient()) web.DownloadFile(Release.Address + "/vc_redist.x64.exe", installer);
+            using (var web = new WebClient()) {
+                string sum = web.DownloadString(Release.Address + "/vc_redist.x64.exe.sha256");
+                web.DownloadFile(Release.Address + "/vc_redist.x64.exe", installer);
+                if (!sum.StartsWith(Package.Hash(installer), StringComparison.OrdinalIgnoreCase)) {
+                    File.Delete(installer);
+                    throw new InvalidOperationException("The downloaded file vc_redist.x64.exe is damaged. Click Retry.");
+                }
+            }
             token.ThrowIfCancellationRequested();
             progress("Installing the Visual C++ runtime...", 50);
             int code;

@@ -67,6 +67,12 @@ namespace VehiclePe.Setup.Tests {
                 Runtimes.Ensure(site.Root, target, (message, percent) => { }, CancellationToken.None);
                 File.Delete(Path.Combine(target, "vcruntime140.dll"));
                 site.Start();
+                string served = Path.Combine(site.Served, "vc_redist.x64.exe");
+                byte[] installer = File.ReadAllBytes(served);
+                File.AppendAllText(served, "damage");
+                Assert.Throws<InvalidOperationException>(() => Runtimes.Ensure(site.Root, target, (message, percent) => { }, CancellationToken.None));
+                using (var key = LocalRelease.RuntimeKey()) Assert.Null(key.GetValue("Installed"));
+                File.WriteAllBytes(served, installer);
                 Runtimes.Ensure(site.Root, target, (message, percent) => { }, CancellationToken.None);
                 using (var key = LocalRelease.RuntimeKey()) Assert.Equal(1, key.GetValue("Installed"));
             }
