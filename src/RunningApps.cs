@@ -39,9 +39,9 @@ namespace VehiclePe.Setup {
             IntPtr token;
             if (!OpenProcessToken(process.Handle, 8, out token)) return false;
             try {
-                using (var left = new WindowsIdentity(token))
-                using (var right = WindowsIdentity.GetCurrent())
-                    return left.User == right.User;
+                using (var owner = new WindowsIdentity(token))
+                using (var current = WindowsIdentity.GetCurrent())
+                    return owner.User == current.User;
             } finally { CloseHandle(token); }
         }
 
@@ -91,9 +91,9 @@ namespace VehiclePe.Setup {
             if (found.Any(x => !x.CanRecover(DateTime.UtcNow) || !confirmed.Any(y => SameIdentity(y, x))))
                 throw new InvalidOperationException("VehiclePe changed while this message was open. Check the running app and try again.");
             foreach (var item in found) {
-                var process = Find().SingleOrDefault(x => x.Id == item.Id);
-                if (process == null) continue;
-                if (!SameIdentity(item, process) || !process.CanRecover(DateTime.UtcNow))
+                var app = Find().SingleOrDefault(x => x.Id == item.Id);
+                if (app == null) continue;
+                if (!SameIdentity(item, app) || !app.CanRecover(DateTime.UtcNow))
                     throw new InvalidOperationException("A VehiclePe window opened. Close it normally before trying again.");
                 using (var kill = Process.GetProcessById(item.Id)) {
                     if (kill.StartTime.ToUniversalTime().Ticks != item.Started || !OwnUser(kill))
