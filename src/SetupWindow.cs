@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -17,7 +18,7 @@ namespace VehiclePe.Setup {
         private readonly Button close;
         private readonly Button recover;
         private readonly bool stageOnly;
-        private System.Collections.Generic.List<RunningApp> blocked;
+        private List<RunningApp> blocked;
         private CancellationTokenSource cancel;
         private bool busy;
         internal SetupWindow(bool stageOnly = false) {
@@ -106,10 +107,9 @@ namespace VehiclePe.Setup {
                 if (!Environment.Is64BitOperatingSystem) throw new InvalidOperationException("VehiclePe requires 64-bit Windows 10 or Windows 11.");
                 string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VehiclePe", "Desktop");
                 if (!stageOnly && RunningNotice(false)) return;
-                bool deferLaunch = stageOnly;
                 string current = await Task.Run(() => {
                     string target = Package.Prepare(root, Progress, cancel.Token);
-                    if (!deferLaunch && !Launcher.ExistingApp()) Runtimes.Ensure(root, target, Progress, cancel.Token);
+                    if (!stageOnly && !Launcher.ExistingApp()) Runtimes.Ensure(root, target, Progress, cancel.Token);
                     return target;
                 });
                 cancel.Token.ThrowIfCancellationRequested();
