@@ -12,7 +12,7 @@ namespace VehiclePe.Setup {
                 try {
                     string current = Package.Prepare(args[1], (message, percent) => { }, CancellationToken.None);
                     File.WriteAllText(Path.Combine(args[1], "verified.txt"),
-                        "Version=1.2.84\r\nFiles=" + Release.Files.Count +
+                        "Version=" + Release.Version + "\r\nFiles=" + Release.Files.Count +
                         "\r\nValid=" + Package.ValidInstallation(current) + "\r\n", Encoding.UTF8);
                     return 0;
                 } catch (Exception ex) {
